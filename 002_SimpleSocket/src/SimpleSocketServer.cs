@@ -1,0 +1,90 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+
+namespace SimpleSocket
+{
+    public class SimpleSocketServer
+    {
+        
+        public event ClientConnectedEventHandler ClientConnected;
+
+        public bool IsListening {get;private set;}
+
+        public int Port { get; private set; }
+
+        private Socket ListenSocket{get;set;}
+
+        public SimpleSocketServer(int port) 
+        {
+            Port = port;
+        }
+
+        public void Listen()
+        {
+            // Calling Listen twice is ignored. Otherwise BindSocket would create a second socket
+            // on the same port and the bind would fail.
+            if (IsListening) return;
+            IsListening = true;
+            BindSocket();
+            ListenSocket.Listen(5);
+
+            ListenSocket.BeginAccept(new AsyncCallback(AcceptCallback), ListenSocket);
+        }
+
+        public void Close()
+        {
+            if (!IsListening) return;
+            IsListening = false;
+            ListenSocket.Close();
+        }
+
+        private void BindSocket()
+        {
+            ListenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            IPEndPoint localEP = new IPEndPoint(IPAddress.Any, Port);
+            ListenSocket.Bind(localEP);
+        }
+        private void AcceptCallback(IAsyncResult ar)
+        {
+            // Close sets IsListening false before closing the socket, so a callback that fires
+            // after Close returns here and never calls EndAccept.
+            if (!IsListening) return;
+
+            Socket listener = (Socket)ar.AsyncState;
+            // End the operation.
+            Socket connectSocket = listener.EndAccept(ar);
+            SimpleSocketClient clientHandler = new SimpleSocketClient(connectSocket);
+
+            if (ClientConnected != null)
+            {
+                var e = new ClientConnectedEventArgs(this, clientHandler);
+                // The handlers run asynchronously on the thread pool, so a slow handler does not
+                // hold up the next accept. BeginInvoke on a delegate requires exactly one
+                // subscriber and throws when several are attached.
+                ClientConnected.BeginInvoke(this, e, null, null);
+            }
+            // Each accepted connection queues the next accept. Without this line only one client
+            // would ever be accepted.
+            ListenSocket.BeginAccept(new AsyncCallback(AcceptCallback), listener);
+        }
+    }
+
+    public class ClientConnectedEventArgs : EventArgs
+    {
+        public DateTime ConnectedDate {get;private set;}
+
+        public SimpleSocketServer Server {get;private set;}
+
+        public SimpleSocketClient Client {get;private set;}
+
+        public ClientConnectedEventArgs(SimpleSocketServer server, SimpleSocketClient client)
+        {
+            // This is the local time at which the event arguments were built, not the time the
+            // socket was accepted.
+            ConnectedDate = DateTime.Now;
+            Client = client;
+            Server = server;
+        }
+    }
+}
