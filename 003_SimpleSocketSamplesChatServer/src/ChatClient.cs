@@ -42,7 +42,7 @@ namespace SimpleSocket.Samples.ChatServer
         {
             switch ((MessageType)Args.Command)
             {
-                case MessageType.Chat:
+                case MessageType.ChatMessage:
                     var chatMessage = Args.DataAs<ChatMessage>();
                     // Sender and time are set by the server, overwriting whatever the client put
                     // in the message.
@@ -53,7 +53,7 @@ namespace SimpleSocket.Samples.ChatServer
                         client.SendChatMessage(chatMessage);
                     break;
 
-                case MessageType.UserList:
+                case MessageType.ListUsers:
                     // The sorted name list goes back only to the client that asked.
                     Args.SendResponce(
                         clientList.Select(u => u.UserName)
@@ -76,13 +76,13 @@ namespace SimpleSocket.Samples.ChatServer
         public void UserJoined(string userName)
         {
             if (Client.IsConnected)
-                Client.Send((int)MessageType.JoinedChannel, userName);
+                Client.Send((int)MessageType.UserJoined, userName);
         }
 
         public void SendChatMessage(ChatMessage msg)
         {
             if (Client.IsConnected)
-                Client.Send((int)MessageType.Chat, msg);
+                Client.Send((int)MessageType.ChatMessage, msg);
         }
 
         #endregion
