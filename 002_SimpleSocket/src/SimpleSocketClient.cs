@@ -29,22 +29,9 @@ namespace SimpleSocket
         {
             get
             {
-                bool connected = _isConnected;
-                if (connected && ClientSocket.Connected)
-                {
-                    try
-                    {
-                        connected = !ClientSocket.Poll(1, SelectMode.SelectRead) || ClientSocket.Available != 0;
-                    }
-                    catch (SocketException)
-                    {
-                        connected = false;
-                    }
-                }
-                else
-                {
-                    connected = false;
-                }
+                // A remote close is seen by the receive loop (OnReceive), which marks the client
+                // disconnected; a failed socket operation clears ClientSocket.Connected.
+                bool connected = _isConnected && ClientSocket.Connected;
 
                 //state changed?
                 if (connected != _isConnected)
@@ -111,6 +98,9 @@ namespace SimpleSocket
                     LastMessageReceived = DateTime.Now;
                 }
                 MessageReceiver.DataReceived(received);
+                // Zero bytes means the other side closed the connection.
+                if (received == 0)
+                    IsConnected = false;
             }
             catch (SocketException)
             {
