@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 
 namespace SimpleSocket
 {
@@ -60,9 +61,8 @@ namespace SimpleSocket
             {
                 var e = new ClientConnectedEventArgs(this, clientHandler);
                 // The handlers run asynchronously on the thread pool, so a slow handler does not
-                // hold up the next accept. BeginInvoke on a delegate requires exactly one
-                // subscriber and throws when several are attached.
-                ClientConnected.BeginInvoke(this, e, null, null);
+                // hold up the next accept.
+                ThreadPool.QueueUserWorkItem(o => { ClientConnected(this, e); });
             }
             // Each accepted connection queues the next accept. Without this line only one client
             // would ever be accepted.
