@@ -161,6 +161,9 @@ namespace SimpleSocket
 
         public void Disconnect()
         {
+            // Shutdown sends the close to the other side; under Mono, Disconnect alone does not
+            // while a receive is pending.
+            ClientSocket.Shutdown(SocketShutdown.Both);
             ClientSocket.Disconnect(false);
             IsConnected = false;
         }
