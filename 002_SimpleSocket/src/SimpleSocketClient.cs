@@ -74,11 +74,21 @@ namespace SimpleSocket
                 return _lastResponceID;
             }
         }
+        private EndPoint _remoteEndPoint;
         public EndPoint RemoteEndPoint
         {
             get
             {
-                return ClientSocket.RemoteEndPoint;
+                // The last address seen is kept: once the connection is reset, the socket no
+                // longer tells it and throws instead.
+                try
+                {
+                    _remoteEndPoint = ClientSocket.RemoteEndPoint ?? _remoteEndPoint;
+                }
+                catch (SocketException)
+                {
+                }
+                return _remoteEndPoint;
             }
         }
         #endregion
@@ -187,7 +197,18 @@ namespace SimpleSocket
 
         private void SendCallBack(IAsyncResult ar)
         {
-            ClientSocket.EndSend(ar);
+            // A send that ends after the connection was closed or disposed fails here; the
+            // receive loop reports the close.
+            try
+            {
+                ClientSocket.EndSend(ar);
+            }
+            catch (SocketException)
+            {
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
 
         #region Serilization/Deserilization
