@@ -21,11 +21,19 @@ namespace SimpleSocket.Samples.ChatServer
             Client.Disconnected += Client_Disconnected;
             Client.MessageReceived += Client_MessageReceived;
 
-            // Blocks until this connection answers with its user name. A null answer disconnects
-            // it.
-            UserName = Client.Request<string>((int)MessageType.UserLeft, 1);
+            // Blocks until this connection answers with its user name. A null answer, or a
+            // connection already gone, disconnects it, and it is neither announced nor listed.
+            try
+            {
+                UserName = Client.Request<string>((int)MessageType.UserLeft, 1);
+                if (UserName == null)
+                    client.Disconnect();
+            }
+            catch (Exception)
+            {
+            }
             if (UserName == null)
-                client.Disconnect();
+                return;
 
             // The server adds this client to the list only after construction, so the join notice
             // reaches the others and not the new user.

@@ -13,8 +13,11 @@ namespace SimpleSocket.Samples.ChatServer
         static void server_ClientConnected(object server, ClientConnectedEventArgs args)
         {
             // The constructor asks for the name and sends join notices before this Add, so the
-            // list never holds a client still waiting for its name reply.
+            // list never holds a client still waiting for its name reply. A connection that gave
+            // no name is already disconnected and is not listed.
             var client = new ChatClient(args.Client, ConnectedClients);
+            if (client.UserName == null)
+                return;
             ConnectedClients.Add(client);
             // This handler is attached after ChatClient's own, so leave notices go out while the
             // leaving client is still listed.
