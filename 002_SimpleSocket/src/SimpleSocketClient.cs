@@ -560,8 +560,11 @@ namespace SimpleSocket
         {
             if (IsConnected)
             {
-                int timePassed = (int)DateTime.Now.Subtract(LastMessageReceived).TotalSeconds;
-                if (timePassed >= PongResponceTimeOut)
+                // Both time-outs are in milliseconds: a ping goes out after PingCheckTimeOut of
+                // silence, and the connection is dropped when no Pong follows within
+                // PongResponceTimeOut.
+                int timePassed = (int)DateTime.Now.Subtract(LastMessageReceived).TotalMilliseconds;
+                if (timePassed >= PingCheckTimeOut + PongResponceTimeOut)
                 {
                     if (IsConnected)
                     {
