@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -191,6 +192,32 @@ namespace SimpleSocket.Tests
             Assert.True(disconnected.Wait(Wait));
             Assert.False(client.IsConnected);
             Assert.Throws<Exception>(() => client.Send(1));
+        }
+
+        [Fact]
+        public void IdlePeerIsPingedAndDroppedWhenItGivesNoPong()
+        {
+            SimpleSocketClient serverSide;
+            var client = Connect(out serverSide);
+            var received = Received(serverSide);
+            client.Send(1);
+            Next(received);
+            serverSide.Send(1);
+
+            var silent = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            silent.Connect("127.0.0.1", Port);
+            SimpleSocketClient silentServerSide;
+            Assert.True(Accepted.TryTake(out silentServerSide, Wait));
+            var dropped = new ManualResetEventSlim();
+            silentServerSide.Disconnected += (sender, args) => dropped.Set();
+            // A bare Pong frame is heard as a message; after it the peer answers no ping.
+            silent.Send(BitConverter.GetBytes(64));
+
+            Assert.True(dropped.Wait(TimeSpan.FromSeconds(40)));
+            // The pair went quiet first, so its own time-out has passed too; its pings were answered.
+            Thread.Sleep(2000);
+            Assert.True(client.IsConnected);
+            Assert.True(serverSide.IsConnected);
         }
     }
 }
