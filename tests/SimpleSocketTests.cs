@@ -148,7 +148,7 @@ namespace SimpleSocket.Tests
         }
 
         [Fact]
-        public void RequestsReturnTheirAnswer()
+        public async Task RequestsReturnTheirAnswer()
         {
             SimpleSocketClient serverSide;
             var client = Connect(out serverSide);
@@ -159,11 +159,11 @@ namespace SimpleSocket.Tests
             Assert.Equal("name?", request.CommandText);
             request.SendResponce("alice");
             Assert.Throws<Exception>(() => request.SendResponce("bob"));
-            Assert.Equal("alice", asked.Result);
+            Assert.Equal("alice", await asked);
 
             var raw = Task.Run(() => client.Request(20, 2));
             Next(received).SendResponce(new byte[] { 4, 5 });
-            Assert.Equal(new byte[] { 4, 5 }, raw.Result);
+            Assert.Equal(new byte[] { 4, 5 }, await raw);
 
             client.Send(3);
             var plain = Next(received);
