@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using SimpleSocket.Samples.ChatCommon;
 using Xunit;
@@ -196,6 +197,9 @@ namespace SimpleSocket.Tests
         {
             for (int i = 0; i < 10; i++)
                 PlainConnection().Close();
+            // A data package whose length is negative.
+            using (var broken = PlainConnection())
+                broken.Send(BitConverter.GetBytes(16).Concat(BitConverter.GetBytes(-1)).ToArray());
 
             var alice = Join("alice");
             var bob = Join("bob");

@@ -1,12 +1,14 @@
 using System;
 using System.Text;
 using System.Net.Sockets;
+using System.IO;
 
 namespace SimpleSocket
 {
     class MessageReceiver : IDisposable
     {
         #region Variables
+        internal const int MaxLength = 100 * 1024 * 1024; //largest text or data accepted, in bytes
         public byte[] ReceiveBuffer;
         MessagePartReceiver flagsReceiver = new MessagePartReceiver(4);
         MessagePartReceiver responceIDReceiver = new MessagePartReceiver(4);
@@ -133,6 +135,10 @@ namespace SimpleSocket
                     if (lenReceiver.Complete)
                     {
                         Int32 len = BitConverter.ToInt32(lenReceiver.Data, 0);
+                        // The length comes from the peer and sizes the allocation: a negative or
+                        // oversized one breaks the stream, and the client drops the connection.
+                        if (len < 0 || len > MaxLength)
+                            throw new InvalidDataException("Invalid length in the message: " + len);
                         dataReceiver.Length = len;
                     }
                     else

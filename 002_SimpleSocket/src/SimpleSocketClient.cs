@@ -116,6 +116,10 @@ namespace SimpleSocket
             {
 
             }
+            catch (InvalidDataException)
+            {
+                Disconnect();
+            }
 
             if (IsConnected)
                 StartReceiving();
