@@ -120,6 +120,10 @@ namespace SimpleSocket
             {
                 Disconnect();
             }
+            catch (ObjectDisposedException)
+            {
+                return; //Dispose closed the socket.
+            }
 
             if (IsConnected)
                 StartReceiving();
