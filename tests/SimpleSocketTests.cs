@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -111,6 +112,8 @@ namespace SimpleSocket.Tests
             var chat = Next(received).DataAs<ChatMessage>();
             Assert.Equal("alice", chat.FromUser);
             Assert.Equal("hi", chat.Message);
+            client.Send(8, new Version(1, 2));
+            Assert.Throws<SerializationException>(() => Next(received).DataAs<ChatMessage>());
 
             var large = Enumerable.Range(0, 100000).Select(i => (byte)(i * 7)).ToArray();
             client.Send(9, large);
@@ -160,6 +163,10 @@ namespace SimpleSocket.Tests
             request.SendResponce("alice");
             Assert.Throws<Exception>(() => request.SendResponce("bob"));
             Assert.Equal("alice", await asked);
+
+            var wrong = Task.Run(() => client.Request<string>(20, 1));
+            Next(received).SendResponce(new Version(1, 2));
+            await Assert.ThrowsAsync<SerializationException>(() => wrong);
 
             var raw = Task.Run(() => client.Request(20, 2));
             Next(received).SendResponce(new byte[] { 4, 5 });

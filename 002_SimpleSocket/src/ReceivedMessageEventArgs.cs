@@ -134,6 +134,7 @@ namespace SimpleSocket
         public T DataAs<T>()
         {
             BinaryFormatter ser = new BinaryFormatter();
+            ser.Binder = new ExpectedTypeBinder(typeof(T));
             MemoryStream ms = new MemoryStream(Data);
             object obj = ser.Deserialize(ms);
             ms.Dispose();

@@ -231,9 +231,10 @@ namespace SimpleSocket
             ms.Dispose();
             return data;
         }
-        private object DeserializeObj(byte[] data)
+        private object DeserializeObj(byte[] data, Type type)
         {
             BinaryFormatter ser = new BinaryFormatter();
+            ser.Binder = new ExpectedTypeBinder(type);
             MemoryStream ms = new MemoryStream(data);
             object obj = ser.Deserialize(ms);
             ms.Dispose();
@@ -510,7 +511,7 @@ namespace SimpleSocket
         {
             byte[] ret = BaseRequestData(builder, timeOut);
             if (ret == null) return default(T);
-            return (T)DeserializeObj(ret);
+            return (T)DeserializeObj(ret, typeof(T));
         }
         private byte[] BaseRequestData(MessageBuilder builder, int timeOut)
         {
