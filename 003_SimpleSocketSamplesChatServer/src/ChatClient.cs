@@ -25,7 +25,7 @@ namespace SimpleSocket.Samples.ChatServer
             // connection already gone, disconnects it, and it is neither announced nor listed.
             try
             {
-                UserName = Client.Request<string>((int)MessageType.UserLeft, 1);
+                UserName = Client.Request<string>(5, (int)MessageType.RequestUserName);
                 if (UserName == null)
                     client.Disconnect();
             }
