@@ -587,15 +587,16 @@ namespace SimpleSocket
                 }
             }
 
-            for (int i = ResponceMessages.Keys.Count - 1; i >= 0; i--)
+            // A request can take its reply while this runs; enumerating the dictionary itself
+            // is safe against that, unlike indexing into its keys.
+            foreach (var reply in ResponceMessages)
             {
-                var key = ResponceMessages.Keys.ElementAt(i);
-                var timePassed = DateTime.Now.Subtract(ResponceMessages[key].ReceiveComplete);
+                var timePassed = DateTime.Now.Subtract(reply.Value.ReceiveComplete);
                 if (timePassed.TotalSeconds > ResponceMessageLifeSpan)
                 {
                     //remove after x seconds...
                     Message outMsg = null;
-                    ResponceMessages.TryRemove(key, out outMsg);
+                    ResponceMessages.TryRemove(reply.Key, out outMsg);
                 }
             }
 
