@@ -49,12 +49,21 @@ namespace SimpleSocket
         private void AcceptCallback(IAsyncResult ar)
         {
             // Close sets IsListening false before closing the socket, so a callback that fires
-            // after Close returns here and never calls EndAccept.
+            // after Close returns here and never calls EndAccept. A Close on another thread
+            // after this check makes EndAccept or BeginAccept throw, and the callback ends there.
             if (!IsListening) return;
 
             Socket listener = (Socket)ar.AsyncState;
             // End the operation.
-            Socket connectSocket = listener.EndAccept(ar);
+            Socket connectSocket;
+            try
+            {
+                connectSocket = listener.EndAccept(ar);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
             SimpleSocketClient clientHandler = new SimpleSocketClient(connectSocket);
 
             if (ClientConnected != null)
@@ -66,7 +75,13 @@ namespace SimpleSocket
             }
             // Each accepted connection queues the next accept. Without this line only one client
             // would ever be accepted.
-            ListenSocket.BeginAccept(new AsyncCallback(AcceptCallback), listener);
+            try
+            {
+                ListenSocket.BeginAccept(new AsyncCallback(AcceptCallback), listener);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
     }
 
