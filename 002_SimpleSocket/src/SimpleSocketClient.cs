@@ -65,13 +65,18 @@ namespace SimpleSocket
 
         ConcurrentDictionary<uint, Message> ResponceMessages = new ConcurrentDictionary<uint, Message>();
         private uint _lastResponceID = 2;
+        private object _responceIDLock = new object();
         private uint FreeResponceID
         {
             get
             {
-                if (_lastResponceID == uint.MaxValue) _lastResponceID = 2;
-                _lastResponceID++;
-                return _lastResponceID;
+                // Requests from several threads must not get the same id.
+                lock (_responceIDLock)
+                {
+                    if (_lastResponceID == uint.MaxValue) _lastResponceID = 2;
+                    _lastResponceID++;
+                    return _lastResponceID;
+                }
             }
         }
         private EndPoint _remoteEndPoint;
@@ -143,6 +148,7 @@ namespace SimpleSocket
         
         public SimpleSocketClient(Socket clientSocket):this()
         {
+            ClientSocket.Dispose();
             ClientSocket = clientSocket;
 
             if (clientSocket.Connected)
