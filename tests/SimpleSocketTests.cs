@@ -217,8 +217,6 @@ namespace SimpleSocket.Tests
             Assert.True(Accepted.TryTake(out silentServerSide, Wait));
             var dropped = new ManualResetEventSlim();
             silentServerSide.Disconnected += (sender, args) => dropped.Set();
-            // A bare Pong frame is heard as a message; after it the peer answers no ping.
-            silent.Send(BitConverter.GetBytes(64));
 
             Assert.True(dropped.Wait(TimeSpan.FromSeconds(40)));
             // The pair went quiet first, so its own time-out has passed too; its pings were answered.

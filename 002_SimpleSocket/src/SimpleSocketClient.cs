@@ -49,6 +49,7 @@ namespace SimpleSocket
 
                     if (value)//CONNECTED
                     {
+                        LastMessageReceived = DateTime.Now; //silence counts from the connection
                         if (Connected != null) ThreadPool.QueueUserWorkItem(o => { Connected(this, EventArgs.Empty); });
                         StartReceiving();
                     }
