@@ -1,22 +1,25 @@
 using System;
-namespace SimpleSocket{    internal class Message { 
-        
-public DateTime ReceiveStart {get;set;} 
 
-public DateTime ReceiveComplete {get;set;} 
+namespace SimpleSocket
+{
+    internal class Message
+    {
+        public DateTime ReceiveStart { get; set; }
 
-/// <summary>
-/// Defaults to false, so a message that is not marked as requesting a reply is treated as not
-/// needing one.
-/// </summary>
-public bool ResponceRequested {get;set;} =false; 
+        public DateTime ReceiveComplete { get; set; }
 
-public uint ResponceID {get;set;} =0; 
+        /// <summary>
+        /// Defaults to false, so a message that is not marked as requesting a reply is treated as not
+        /// needing one.
+        /// </summary>
+        public bool ResponceRequested { get; set; } = false;
 
-public int Command {get;set;} =0; 
+        public uint ResponceID { get; set; } = 0;
 
-public string CommandText {get;set;} ="";
- 
-        public byte[] ReceivedData {get;set;} = new byte[]{};
-        
-    }}
+        public int Command { get; set; } = 0;
+
+        public string CommandText { get; set; } = "";
+
+        public byte[] ReceivedData { get; set; } = new byte[] { };
+    }
+}
