@@ -30,7 +30,7 @@ namespace SimpleSocket.Samples.ChatServer
             var sock = (SimpleSocketClient)sender;
             Console.WriteLine("Client Disconnected: {0}", sock.RemoteEndPoint);
             // Matched by reference. Single throws unless exactly one entry wraps this socket.
-            var client = ConnectedClients.Where(c => (object)c.Client == (object)sock).Single();
+            var client = ConnectedClients.Where(c => c.Client == sock).Single();
             ConnectedClients.Remove(client);
             client.Dispose();
             GC.Collect();

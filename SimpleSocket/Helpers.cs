@@ -54,8 +54,7 @@ namespace SimpleSocket
         {
             foreach (var item in contains)
             {
-                var result = (value & item) == item;
-                if (result)
+                if ((value & item) == item)
                     return true;
             }
             return false;

@@ -105,8 +105,7 @@ namespace SimpleSocket
                 var data = Encoding.UTF8.GetBytes(CommandText ?? "");
                 // The text has a byte-count prefix, not a character count. For example, "hé"
                 // encodes to 3 bytes, so the prefix is 3.
-                var lenData = BitConverter.GetBytes(data.Length);
-                messageItems.Add(lenData);
+                messageItems.Add(BitConverter.GetBytes(data.Length));
                 messageItems.Add(data);
             }
 

@@ -128,8 +128,7 @@ namespace SimpleSocket
         }
         public string DataAsUTF8()
         {
-            var buff = System.Text.Encoding.UTF8.GetString(Data);
-            return buff;
+            return Encoding.UTF8.GetString(Data);
         }
         public T DataAs<T>()
         {

@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
-using System.Linq;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Threading;
@@ -165,9 +164,7 @@ namespace SimpleSocket
                 throw new Exception("The socket is already connected.");
             }
             ClientSocket.Dispose();
-            ClientSocket = null;
-            if (ClientSocket == null)
-                ClientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            ClientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
             try
             {
