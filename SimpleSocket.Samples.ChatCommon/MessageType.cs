@@ -10,6 +10,6 @@ namespace SimpleSocket.Samples.ChatCommon
         ChatMessage = 2,
         ListUsers = 3,
         UserJoined = 4,
-        UserLeft=5,
+        UserLeft = 5,
     }
 }

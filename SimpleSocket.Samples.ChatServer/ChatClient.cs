@@ -42,11 +42,11 @@ namespace SimpleSocket.Samples.ChatServer
         }
 
         /// <summary>
-		/// Client Message Receive Event.
-		/// </summary>
-		/// <param name="sender">Event sender.</param>
-		/// <param name="Args">Event arguments.</param>
-		private void Client_MessageReceived(object sender, ReceivedMessageEventArgs Args)
+        /// Client Message Receive Event.
+        /// </summary>
+        /// <param name="sender">Event sender.</param>
+        /// <param name="Args">Event arguments.</param>
+        private void Client_MessageReceived(object sender, ReceivedMessageEventArgs Args)
         {
             switch ((MessageType)Args.Command)
             {

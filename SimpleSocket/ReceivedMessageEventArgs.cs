@@ -34,16 +34,16 @@ namespace SimpleSocket
                 _compReceivingAt = value;
             }
         }
-        private bool _reposRequested = false;
+        private bool _responceRequested = false;
         public bool ResponceRequested
         {
             get
             {
-                return _reposRequested;
+                return _responceRequested;
             }
             set
             {
-                _reposRequested = value;
+                _responceRequested = value;
             }
         }
         private int _command;
